@@ -206,7 +206,7 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
 
             // Random order is done here, not in CAML: the query returns every item (no RowLimit is
             // set for Random), then items are drawn without replacement until RowLimit is reached;
-            // a RowLimit of 0 keeps all items in shuffled order.
+            // a RowLimit of 0 or below keeps all items in shuffled order.
             if (SortOrder != SortOrderType.Random)
                 return pictureItems;
 
@@ -216,7 +216,7 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
 
             for (int x = pictureItems.Count; x > 0; x--)
             {
-                if (this.RowLimit != 0 && randomItems.Count >= RowLimit)
+                if (this.RowLimit > 0 && randomItems.Count >= RowLimit)
                     break;
                 
                 // x is always the current count of pictureItems, so Next(x) yields a valid index
