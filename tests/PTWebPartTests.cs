@@ -97,9 +97,12 @@ namespace RaldeNo.SharePoint.PTWebPart.Tests
         [Fact]
         public void SiteUrl_ShowsTheListOfThatWeb()
         {
-            var dog = Assert.Single(Pictures(Render("SiteUrl=\"sub\" ListTitle=\"Photos\"")));
+            foreach (string siteUrl in new[] { "sub", "http://127.0.0.1/sub" })
+            {
+                var dog = Assert.Single(Pictures(Render("SiteUrl=\"" + siteUrl + "\" ListTitle=\"Photos\"")));
 
-            Assert.Equal("/sub/Photos/d.png", dog["href"]);
+                Assert.Equal("/sub/Photos/d.png", dog["href"]);
+            }
         }
 
         [Fact]

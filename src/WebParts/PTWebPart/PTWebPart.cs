@@ -54,8 +54,8 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
                 return;
                 
             // SiteUrl is resolved within the current site collection; an empty value means the
-            // current web.
-            _site = (String.IsNullOrEmpty(this.SiteUrl)) ? SPContext.Current.Web : SPContext.Current.Site.OpenWeb(this.SiteUrl.Trim());
+            // current web, and an absolute URL is opened by its path.
+            _site = (String.IsNullOrEmpty(this.SiteUrl)) ? SPContext.Current.Web : SPContext.Current.Site.OpenWeb(ToServerRelativeUrl(this.SiteUrl.Trim()));
             if (_site == null)
                 return;
 
@@ -66,6 +66,13 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
                     _pictureList = list;
                     break;
                 }
+        }
+
+        // OpenWeb takes only server-relative or site-relative URLs.
+        private static string ToServerRelativeUrl(string url)
+        {
+            Uri uri;
+            return (Uri.TryCreate(url, UriKind.Absolute, out uri) && !uri.IsFile) ? Uri.UnescapeDataString(uri.AbsolutePath) : url;
         }
 
         protected override void OnUnload(EventArgs e)
