@@ -72,7 +72,7 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
         private static string ToServerRelativeUrl(string url)
         {
             Uri uri;
-            return (Uri.TryCreate(url, UriKind.Absolute, out uri) && !uri.IsFile) ? Uri.UnescapeDataString(uri.AbsolutePath) : url;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) ? Uri.UnescapeDataString(uri.AbsolutePath) : url;
         }
 
         protected override void OnUnload(EventArgs e)
