@@ -269,14 +269,14 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
             return spQuery;
         }
 
-        private static void AddOrderByCaml(ref string caml, string property, bool sortOrder)
+        private static void AddOrderByCaml(ref string caml, string property, bool ascending)
         {
             if (String.IsNullOrEmpty(property))
                 return;
             
             // Boolean.ToString gives "True"/"False"; upper-casing yields "TRUE"/"FALSE" for the
             // Ascending attribute, e.g. <FieldRef Name='Created' Ascending='FALSE' />.
-            caml += String.Format(QueryCamlOrderByFormatString, property, sortOrder.ToString().ToUpper());
+            caml += String.Format(QueryCamlOrderByFormatString, property, ascending.ToString().ToUpper());
         }
 
         public enum SortFieldType
