@@ -202,13 +202,11 @@ namespace RaldeNo.SharePoint.PTWebPart.WebParts.PTWebPart
         {
             var pictureItems = new List<SPListItem>();
 
-            var itemsQuery = list.GetItems(GetDataQuery());
-            foreach (SPListItem i in itemsQuery)
+            foreach (SPListItem i in list.GetItems(GetDataQuery()))
             {
                 // Each item is fetched again by ID, one extra call per row, so fields absent from
                 // the query's view, such as Description, can be read.
-                var item = list.GetItemById(i.ID);
-                pictureItems.Add(item);
+                pictureItems.Add(list.GetItemById(i.ID));
             }
 
             // Random order is done here, not in CAML: the query returns every item (no RowLimit is
